@@ -1,0 +1,13 @@
+namespace BisClientProxyWcfServer.PushNotification
+{
+    public interface INotification
+    {
+        object[] SupportingData { get; set; }
+
+        string GetPayload();
+
+        object GetSubscription();
+
+        string GetApiMethod();
+    }
+}

@@ -1,0 +1,41 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Configuration;
+
+namespace BisClientProxyWcfServer.PushNotification
+{
+    public class TokenExpiryWarningNotif : INotification
+    {
+        public object[] SupportingData { get; set; }
+
+        public TokenExpiryWarningNotif(object[] data)
+        {
+            SupportingData = data;
+        }
+
+        public string GetApiMethod()
+        {
+            return ConfigurationManager.AppSettings["PNSActnnMthdSendNotifBySub"].ToString();
+        }
+
+        public string GetPayload()
+        {
+            DateTime timeNow = DateTime.Now;
+            dynamic data = new JObject();
+            data.notificationType = NotificationFactory.NotificationType.TOKEN_EXPIRY_WARNING.ToString();
+            data.title = Resource.NOTIF_TOKN_EXP_WAR_TITLE;
+            data.message = Resource.NOTIF_TOKN_EXP_WAR_MSG;
+            data.data = new JArray {
+                timeNow
+            };
+            data.notificationTime = timeNow;
+
+            return data.ToString();
+        }
+
+        public object GetSubscription()
+        {
+            return SupportingData[0];
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Configuration;
+
+using Newtonsoft.Json.Linq;
+
+namespace BisClientProxyWcfServer.PushNotification
+{
+    public class BisStoppedNotif : INotification
+    {
+        public object[] SupportingData { get; set; }
+
+        public BisStoppedNotif(object[] data)
+        {
+            this.SupportingData = data;
+        }
+
+        public string GetApiMethod()
+        {
+            return ConfigurationManager.AppSettings["PNSActnnMthdSendNotifBySub"].ToString();
+        }
+
+        public string GetPayload()
+        {
+            DateTime now = DateTime.Now;
+            dynamic toastPayload = new JObject();
+            toastPayload.notificationType = NotificationFactory.NotificationType.BIS_STOPPED.ToString();
+            toastPayload.title = Resource.NOTIF_BIS_STOP_TITLE;
+            toastPayload.message = Resource.NOTIF_BIS_STOP_MSG;
+            toastPayload.data = new JArray() { now };
+            toastPayload.notificationTime = now;
+
+            return toastPayload.ToString();
+        }
+        public object GetSubscription()
+        {
+            return this.SupportingData[0];
+        }
+    }
+}
