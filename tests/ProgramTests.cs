@@ -1,0 +1,19 @@
+using Xunit;
+
+namespace BisClientProxyWcfServer.Tests
+{
+    [Collection("Program")]
+    public class ProgramTests
+    {
+        [Fact]
+        public void BothEndpointsAnswerPing()
+        {
+            using (var client = new TestClient())
+            {
+                Assert.Equal(ProgramFixture.ClientProxyAddress.Port + 2, ProgramFixture.AlarmAddress.Port);
+                Assert.True(client.Proxy.Ping(1));
+                Assert.True(client.Alarms.Ping(2));
+            }
+        }
+    }
+}
