@@ -179,7 +179,7 @@ namespace BisClientProxyImpl
                 return null;
             return new BisClientProxyInterfaces.LogonData.LogonData
             {
-                Divisions = BisServer.Model.Divisions.Where(d => logonOperator.Divisions.Contains(d.Identifier)).Select(d => new Division { Identifier = d.Identifier, Name = d.Name }).ToArray(),
+                Divisions = logonOperator.Divisions.Select(id => new Division { Identifier = id }).ToArray(),
                 PermissionId = logonOperator.PermissionId,
                 PermissionName = logonOperator.PermissionName
             };

@@ -128,7 +128,6 @@ namespace BisClientProxyInterfaces.LogonData
     public class Division
     {
         public string Identifier { get; set; }
-        public string Name { get; set; }
     }
 
     public class LogonData
