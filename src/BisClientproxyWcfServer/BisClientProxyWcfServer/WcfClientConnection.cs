@@ -613,15 +613,16 @@ namespace BisClientProxyWcfServer
 								if ( i == notifications.Length ) break;
 							}
 							//#2259508 BIS: BIS Server Exception: System.TimeoutException at System.ServiceModel.Dispatcher.DuplexChannelBinder.DuplexRequestContext.CleanupCore(Boolean abort)
+							var packetNotificationNb = connectionNotificationNb;
 							Task.Factory.StartNew(() =>
 							{
 								try
 								{
-									BisClientProxyCallBacks.OnLineConditionChanges(packet.ToArray(), connectionNotificationNb);
+									BisClientProxyCallBacks.OnLineConditionChanges(packet.ToArray(), packetNotificationNb);
 								}
 								catch ( Exception exp )
 								{
-									BisLogger.Instance.WriteWarning($"{ClientComputer} | BisClientProxyWcfServer: OnLineConditionChanges - Exception in sending notification connectionNotificationNb : {connectionNotificationNb}, error : {exp.ToString()}");
+									BisLogger.Instance.WriteWarning($"{ClientComputer} | BisClientProxyWcfServer: OnLineConditionChanges - Exception in sending notification connectionNotificationNb : {packetNotificationNb}, error : {exp.ToString()}");
 								}
 							});
 							CalculatePerformance(packet.Count);
