@@ -10,7 +10,7 @@ namespace BisClientProxyWcfServer.Tests
     public class AlarmMessagesTests
     {
         /// <summary>A desktop client logged on at the client proxy endpoint and subscribed at the alarm endpoint.</summary>
-        private static TestClient Subscribed(string username = "operator", string password = "Secur1ty!")
+        internal static TestClient Subscribed(string username = "operator", string password = "Secur1ty!")
         {
             var client = new TestClient();
             client.Alarms.SubscribeAlarmMessages(client.Logon(username, password).WcfSession);
@@ -23,7 +23,7 @@ namespace BisClientProxyWcfServer.Tests
         }
 
         /// <summary>A command that puts a detector into an alarm state raises a new alarm message.</summary>
-        private static AlarmMessage RaiseAlarm(TestClient client, TestClient subscriber = null)
+        internal static AlarmMessage RaiseAlarm(TestClient client, TestClient subscriber = null)
         {
             DateTime before = DateTime.Now;
             Assert.True(client.Proxy.ExecuteCommandForAddressIds(new[] { "1.1.1" }, "<Command Name=\"Test\"/>"));

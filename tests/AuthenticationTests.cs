@@ -11,6 +11,13 @@ namespace BisClientProxyWcfServer.Tests
     [Collection("Program")]
     public class AuthenticationTests
     {
+        private readonly StandInServers _Servers;
+
+        public AuthenticationTests(ProgramFixture fixture)
+        {
+            _Servers = fixture.Servers;
+        }
+
         [Fact]
         public void DesktopLogonGetsCallbacksAndPings()
         {
@@ -52,10 +59,7 @@ namespace BisClientProxyWcfServer.Tests
                 Assert.Equal("operator", other.Proxy.GetSystemInfo().OperatorName);
                 Thread.Sleep(5000);
                 Assert.NotNull(other.Proxy.ReadLogonData());
-                DateTime end = DateTime.Now.AddSeconds(30);
-                while (other.Proxy.ReadLogonData() != null && DateTime.Now < end)
-                    Thread.Sleep(500);
-                Assert.Null(other.Proxy.ReadLogonData());
+                Assert.True(ProgramFixture.LoggedOff(session, 30));
             }
         }
 
@@ -133,17 +137,16 @@ namespace BisClientProxyWcfServer.Tests
             using (var web = new TestClient())
             {
                 desktop.Logon("operator", "Secur1ty!");
-                string session = web.Logon("operator", "Secur1ty!", webClient: true).WcfSession;
-                web.Proxy.UpdateSessionInfo(session, 600);
+                string session = web.WebLogon();
+                web.Proxy.EnablePushNotification("subscription-bis-stopped");
                 string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BisServer.json");
                 File.Move(dataFile, dataFile + ".stopped");
                 try
                 {
                     Assert.Equal(BisServerStatus.Stopped, desktop.WaitFor("OnBisServerStatusChanged", seconds: 15)[0]);
-                    DateTime end = DateTime.Now.AddSeconds(15);
-                    while (web.Proxy.ReadLogonData() != null && DateTime.Now < end)
-                        Thread.Sleep(500);
-                    Assert.Null(web.Proxy.ReadLogonData());
+                    Assert.True(ProgramFixture.LoggedOff(session, 15));
+                    _Servers.WaitForLine(line => line == "HUB LogOffOnBisDisconnected [\"" + session + "\"]");
+                    _Servers.WaitForLine(line => line.Contains("subscription-bis-stopped") && line.Contains("BIS_STOPPED"));
                 }
                 finally
                 {

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Configuration;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
@@ -9,6 +13,7 @@ using BisClientProxyInterfaces.Authentication;
 using BisClientProxyInterfaces.Entities;
 using BisClientProxyWcfContracts;
 using BisClientProxyWcfServer;
+using BisClientProxyWcfServer.PushNotification;
 using Ixdalin.BIS.SystemInterfaceDataObjects;
 using Xunit;
 
@@ -16,15 +21,27 @@ using Xunit;
 
 namespace BisClientProxyWcfServer.Tests
 {
-    /// <summary>The program started as Program starts it (Init, OnStart), once for all tests.</summary>
+    /// <summary>
+    /// The program started as Program starts it (Init, OnStart), once for all tests, after the stand-in servers and with a
+    /// push subscription left by an earlier run.
+    /// </summary>
     public class ProgramFixture : IDisposable
     {
         internal readonly ManagerMain Manager = new ManagerMain();
+        public readonly StandInServers Servers = new StandInServers();
 
         public ProgramFixture()
         {
+            Servers.Start();
+            // The program keeps its stores beside itself, named from its base directory as it names them
+            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Vapid.store");
+            new NotificationSubscriptionManager().AddNotificationSubscription("earlier-session", "earlier-subscription");
             Manager.Init();
             Manager.OnStart();
+            // At its start the program sends LOGIN_REQUIRED to the earlier subscriptions and then deletes them all
+            DateTime end = DateTime.Now.AddSeconds(30);
+            while (new NotificationSubscriptionManager().IsSubscriptionExists() && DateTime.Now < end)
+                Thread.Sleep(200);
         }
 
         public static Uri ClientProxyAddress
@@ -41,9 +58,75 @@ namespace BisClientProxyWcfServer.Tests
             get { return new UriBuilder(ClientProxyAddress) { Port = ClientProxyAddress.Port + 2 }.Uri; }
         }
 
+        /// <summary>Waits until the program holds no connection for that session.</summary>
+        public static bool LoggedOff(string session, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (ClientProxyService.GetSessionIdConnection(session) != null && DateTime.Now < end)
+                Thread.Sleep(300);
+            return ClientProxyService.GetSessionIdConnection(session) == null;
+        }
+
         public void Dispose()
         {
             Manager.OnStop();
+            Servers.Stop();
+        }
+    }
+
+    /// <summary>The stand-in program of stubs/StandInServers, as the README starts it: keeps the lines it writes.</summary>
+    public class StandInServers
+    {
+        private static readonly string Project = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/StandInServers"));
+        private readonly List<string> _Lines = new List<string>();
+        private Process _Process;
+
+        public int Mark
+        {
+            get { lock (_Lines) return _Lines.Count; }
+        }
+
+        public void Start()
+        {
+            Process.Start(new ProcessStartInfo("dotnet", "build \"" + Project + "\"") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
+            _Process = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(Project, "bin/Debug/net10.0/StandInServers.dll") + "\" --urls http://localhost:5080")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            _Process.OutputDataReceived += (sender, e) =>
+            {
+                if (e.Data == null)
+                    return;
+                Console.WriteLine("STAND-IN | " + e.Data);
+                lock (_Lines) _Lines.Add(e.Data);
+            };
+            _Process.BeginOutputReadLine();
+            WaitForLine(line => line.StartsWith("STAND-IN listening"), Mark, 60);
+        }
+
+        public void Stop()
+        {
+            _Process.Kill();
+            _Process.WaitForExit();
+        }
+
+        /// <summary>The first line written from line number <paramref name="from"/> on that matches.</summary>
+        public string WaitForLine(Func<string, bool> match, int from = 0, int seconds = 15)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            do
+            {
+                lock (_Lines)
+                {
+                    string line = _Lines.Skip(from).FirstOrDefault(match);
+                    if (line != null)
+                        return line;
+                }
+                Thread.Sleep(200);
+            }
+            while (DateTime.Now < end);
+            throw new TimeoutException("The stand-in servers wrote no such line");
         }
     }
 
@@ -73,6 +156,14 @@ namespace BisClientProxyWcfServer.Tests
                 return _Alarms ?? (_Alarms = new DuplexChannelFactory<IAlarmMessageWcfProcessing>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
                     new EndpointAddress(ProgramFixture.AlarmAddress)).CreateChannel());
             }
+        }
+
+        /// <summary>A web client's session, logged on with the header IsInternalClient, kept for <paramref name="seconds"/>.</summary>
+        public string WebLogon(int seconds = 600)
+        {
+            string session = Logon("operator", "Secur1ty!", webClient: true).WcfSession;
+            Proxy.UpdateSessionInfo(session, seconds);
+            return session;
         }
 
         public AuthenticationResult Logon(string username, string password, bool webClient = false)

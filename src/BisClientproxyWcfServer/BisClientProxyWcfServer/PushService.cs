@@ -187,6 +187,10 @@ namespace BisClientProxyWcfServer
                     ServiceConnection.Closed -= ServiceConnection_Closed;
                     ServiceConnection.Closed += ServiceConnection_Closed;
 
+                    ServiceConnection.On<string>(Event_OnClientDisconnected, ClientProxyService.LogOffInactiveSession);
+                    ServiceConnection.On<List<string>>(Event_OnCheckForInActiveSession, activeSessions =>
+                        ClientProxyService.GetWebClientSession().FindAll(session => !activeSessions.Contains(session)).ForEach(ClientProxyService.LogOffInactiveSession));
+
                     ServiceConnection.ServerTimeout = new TimeSpan(0, 0, connectionTimeout);
 
                     BisLogger.Instance.WriteNormal("SC RealTimeService connection initialized");
