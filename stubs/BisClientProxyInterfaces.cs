@@ -23,7 +23,6 @@ namespace BisClientProxyInterfaces.Authentication
         Ok,
         PasswordOutOfDate,
         eUnknownUserOrWrongPassword,
-        eBisServerNotRunning,
         eClientIPResolveFailed,
         eDefaultPasswordChangeNotAllowed,
         eActiveDirectoryPasswordChangeFailed,

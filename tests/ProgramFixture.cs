@@ -145,16 +145,30 @@ namespace BisClientProxyWcfServer.Tests
 
         public TestClient()
         {
-            Proxy = new DuplexChannelFactory<IClientProxyContracts>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress(ProgramFixture.ClientProxyAddress)).CreateChannel();
+            Proxy = Opened<IClientProxyContracts>(ProgramFixture.ClientProxyAddress);
+        }
+
+        /// <summary>
+        /// A channel to the program, opened. Under Mono the opening of a net.tcp session now and then waits forever for the
+        /// server's answer to its preamble: such a channel is aborted and opened anew.
+        /// </summary>
+        private T Opened<T>(Uri address)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                T channel = new DuplexChannelFactory<T>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None), new EndpointAddress(address)).CreateChannel();
+                var communicationObject = (ICommunicationObject)channel;
+                if (System.Threading.Tasks.Task.Run(() => communicationObject.Open()).Wait(10000) || attempt == 3)
+                    return channel;
+                communicationObject.Abort();
+            }
         }
 
         public IAlarmMessageWcfProcessing Alarms
         {
             get
             {
-                return _Alarms ?? (_Alarms = new DuplexChannelFactory<IAlarmMessageWcfProcessing>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None),
-                    new EndpointAddress(ProgramFixture.AlarmAddress)).CreateChannel());
+                return _Alarms ?? (_Alarms = Opened<IAlarmMessageWcfProcessing>(ProgramFixture.AlarmAddress));
             }
         }
 
