@@ -50,7 +50,6 @@ namespace Bis.Core
 
     public enum RecoverAction
     {
-        None,
         RestartService
     }
 
