@@ -56,7 +56,7 @@ namespace BisClientProxyImpl
                 {
                     Detector detector = model.Detectors.FirstOrDefault(d => keyOf(d) == key);
                     DetectorCommand detectorCommand = detector == null ? null
-                        : model.DetectorTypes.Where(t => t.Name == detector.DetectorType).SelectMany(t => t.Commands).FirstOrDefault(c => c.Name == command.Name);
+                        : BisServer.CommandsOf(detector).FirstOrDefault(c => c.Name == command.Name);
                     if (detectorCommand == null)
                         return false;
                     changes.Add(Tuple.Create(detector, model.States.First(s => s.Name == detectorCommand.State)));
@@ -128,10 +128,9 @@ namespace BisClientProxyImpl
 
         public string GetCommandsXMLForAddressIds(string[] addressIds)
         {
-            BisModel model = BisServer.Model;
-            return new XElement("Commands", model.Detectors.Where(d => addressIds.Contains(d.Address)).Select(d => new XElement("Detector",
+            return new XElement("Commands", BisServer.Model.Detectors.Where(d => addressIds.Contains(d.Address)).Select(d => new XElement("Detector",
                 new XAttribute("Address", d.Address),
-                model.DetectorTypes.Where(t => t.Name == d.DetectorType).SelectMany(t => t.Commands).Select(c => new XElement("Command", new XAttribute("Name", c.Name)))))).ToString();
+                BisServer.CommandsOf(d).Select(c => new XElement("Command", new XAttribute("Name", c.Name)))))).ToString();
         }
 
         /// <summary>Stores the file in the BIS folder's Logbook_Referenced_Docs.</summary>

@@ -107,6 +107,12 @@ namespace BisClientProxyImpl
             return Model.Locations.FirstOrDefault(l => l.Identifier == detector.Location);
         }
 
+        /// <summary>The commands that the detector's type accepts.</summary>
+        public static IEnumerable<DetectorCommand> CommandsOf(Detector detector)
+        {
+            return Model.DetectorTypes.Where(t => t.Name == detector.DetectorType).SelectMany(t => t.Commands);
+        }
+
         public static bool Permits(string divisionId, string permissionName)
         {
             ModelDivision division = Model.Divisions.FirstOrDefault(d => d.Identifier == divisionId);
