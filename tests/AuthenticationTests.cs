@@ -29,6 +29,8 @@ namespace BisClientProxyWcfServer.Tests
                 Assert.Equal(ConnectionState.Connected, client.WaitFor("OnConnectionState")[0]);
                 client.WaitFor("OnPing", seconds: 15);
             }
+            using (var client = new TestClient())
+                Assert.Equal(ELogonResult.Ok, client.Logon("BIS\\operator", "Secur1ty!").ELogonResult);
         }
 
         [Fact]
@@ -69,6 +71,7 @@ namespace BisClientProxyWcfServer.Tests
             using (var client = new TestClient())
             {
                 Assert.Equal(ELogonResult.Ok, client.Proxy.CheckUserAuthentication("127.0.0.1", "operator", "Secur1ty!", 30).ELogonResult);
+                Assert.Equal(ELogonResult.Ok, client.Proxy.CheckUserAuthentication("127.0.0.1", "BIS\\operator", "Secur1ty!", 30).ELogonResult);
                 Assert.Equal(ELogonResult.eUnknownUserOrWrongPassword, client.Proxy.CheckUserAuthentication("127.0.0.1", "operator", "wrong", 30).ELogonResult);
                 Assert.Null(client.Proxy.ReadLogonData());
             }

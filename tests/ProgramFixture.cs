@@ -111,6 +111,11 @@ namespace BisClientProxyWcfServer.Tests
             _Process.WaitForExit();
         }
 
+        public List<string> Lines(int from)
+        {
+            lock (_Lines) return _Lines.Skip(from).ToList();
+        }
+
         /// <summary>The first line written from line number <paramref name="from"/> on that matches.</summary>
         public string WaitForLine(Func<string, bool> match, int from = 0, int seconds = 15)
         {

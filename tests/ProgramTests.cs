@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BisClientProxyWcfServer.Tests
@@ -13,6 +14,21 @@ namespace BisClientProxyWcfServer.Tests
                 Assert.Equal(ProgramFixture.ClientProxyAddress.Port + 2, ProgramFixture.AlarmAddress.Port);
                 Assert.True(client.Proxy.Ping(1));
                 Assert.True(client.Alarms.Ping(2));
+            }
+        }
+
+        [Fact]
+        public void StopAfterAFailedInitEndsTheProgram()
+        {
+            var manager = new ManagerMain();
+            try
+            {
+                manager.OnStop();
+                Assert.True(Task.Run(() => manager.WaitForShutdown()).Wait(10000));
+            }
+            finally
+            {
+                PushService.IsShutdown = false;
             }
         }
     }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using BisClientProxyWcfServer.PushNotification;
@@ -100,6 +102,7 @@ namespace BisClientProxyWcfServer.Tests
                 int mark = _Servers.Mark;
                 PushService.CheckExpirationAndReconnect(100000).Wait();
                 _Servers.WaitForLine(line => line == "HUB program connected, IsReconnect True", mark);
+                _Servers.WaitForLine(line => line == "HUB program left", mark);
                 Assert.True(ProgramFixture.LoggedOff(session, 10));
             }
         }
@@ -110,7 +113,11 @@ namespace BisClientProxyWcfServer.Tests
             _Servers.Stop();
             int mark = _Servers.Mark;
             _Servers.Start();
+            // Senders that find the connection closed at the same time open one new connection
+            Task.WaitAll(Enumerable.Range(1, 4).Select(i => PushService.AlarmMessageDeleteConfirmedToHub("closed-test", (uint)i, "")).ToArray());
             _Servers.WaitForLine(line => line == "HUB program connected, IsReconnect True", mark, 30);
+            Thread.Sleep(2000);
+            Assert.Single(_Servers.Lines(mark), line => line.StartsWith("HUB program connected"));
         }
 
         [Fact]
@@ -167,9 +174,21 @@ namespace BisClientProxyWcfServer.Tests
         }
 
         [Fact]
-        public async Task AnswerFiveHundredCountsAsNotSent()
+        public async Task RefusedNotificationCountsAsNotSent()
         {
             Assert.False(await PushNotificationService.SendNotification(NotificationFactory.NotificationType.TOKEN_EXPIRED, ""));
+            // A token that the Id service did not issue is refused (401)
+            FieldInfo token = typeof(PushService).GetField("token", BindingFlags.NonPublic | BindingFlags.Static);
+            object issued = token.GetValue(null);
+            token.SetValue(null, "not-issued");
+            try
+            {
+                Assert.False(await PushNotificationService.SendNotification(NotificationFactory.NotificationType.TOKEN_EXPIRED, "subscription-refused"));
+            }
+            finally
+            {
+                token.SetValue(null, issued);
+            }
             Assert.True(await PushNotificationService.SendNotification(NotificationFactory.NotificationType.TOKEN_EXPIRED, "subscription-sent"));
         }
 
@@ -185,6 +204,10 @@ namespace BisClientProxyWcfServer.Tests
             manager.AddNotificationSubscription("session-b", "subscription-b");
             manager.DeleteAllSubscription();
             Assert.False(manager.IsSubscriptionExists());
+            // Sessions that subscribe at the same time all keep their subscription
+            Parallel.For(0, 8, i => new NotificationSubscriptionManager().AddNotificationSubscription("session-" + i, "subscription-" + i));
+            Assert.Equal(8, manager.GetNotificationSubscriptionListFromFile().Count);
+            manager.DeleteAllSubscription();
         }
     }
 }

@@ -95,14 +95,17 @@ namespace BisClientProxyWcfServer.PushNotification
         public bool AddNotificationSubscription(string sessionid, string subscription)
         {
             bool isSuccess = false;
-            Dictionary<string, string> notificationSubscriptionList = GetNotificationSubscriptionListFromFile();
-            // Add the new subscription to list if its not exisitng in list - implied by default as addindex is unique.
-            if (!notificationSubscriptionList.ContainsKey(sessionid))
+            lock (fileHandlingLock)
             {
-                notificationSubscriptionList.Add(sessionid, subscription);
-                // create a new file and object and save the new subscription list to fileLocation in subcription file 
-                UpdateNotificationSubscriptionToFile(notificationSubscriptionList);
-                isSuccess = true;
+                Dictionary<string, string> notificationSubscriptionList = GetNotificationSubscriptionListFromFile();
+                // Add the new subscription to list if its not exisitng in list - implied by default as addindex is unique.
+                if (!notificationSubscriptionList.ContainsKey(sessionid))
+                {
+                    notificationSubscriptionList.Add(sessionid, subscription);
+                    // create a new file and object and save the new subscription list to fileLocation in subcription file 
+                    UpdateNotificationSubscriptionToFile(notificationSubscriptionList);
+                    isSuccess = true;
+                }
             }
             return isSuccess;
         }
@@ -115,14 +118,17 @@ namespace BisClientProxyWcfServer.PushNotification
         public bool RemoveNotificationSubscription(string sessionid)
         {
             bool isResult = false;
-            Dictionary<string, string> notificationSubscriptionList = GetNotificationSubscriptionListFromFile();
-            // Remove the subscription from list if its exisitng in list
-            if (notificationSubscriptionList.ContainsKey(sessionid))
+            lock (fileHandlingLock)
             {
-                notificationSubscriptionList.Remove(sessionid);
-                // create a new file and object and save the new subscription list to fileLocation in subcription file 
-                UpdateNotificationSubscriptionToFile(notificationSubscriptionList);
-                isResult = true;
+                Dictionary<string, string> notificationSubscriptionList = GetNotificationSubscriptionListFromFile();
+                // Remove the subscription from list if its exisitng in list
+                if (notificationSubscriptionList.ContainsKey(sessionid))
+                {
+                    notificationSubscriptionList.Remove(sessionid);
+                    // create a new file and object and save the new subscription list to fileLocation in subcription file 
+                    UpdateNotificationSubscriptionToFile(notificationSubscriptionList);
+                    isResult = true;
+                }
             }
             return isResult;
         }

@@ -60,7 +60,7 @@ namespace BisClientProxyWcfServer.PushNotification
 
                         HttpResponseMessage response = await pushNotificationHttpClient.PostAsync(endpoint, httpContent);
                         WcfTracer.Instance.Trace(String.Format("SC SendNotification notificationType: {0} response statuscode {1}, IsSuccess: {2}, endpoint: {3} ", notificationType, response.StatusCode, response.IsSuccessStatusCode, endpoint));
-                        if (response.StatusCode == HttpStatusCode.InternalServerError)
+                        if (!response.IsSuccessStatusCode)
                         {
                             Bis.Core.BisLogger.Instance.WriteError(string.Format("SC send notification not success for notification type: {0}", notificationType));
                         }

@@ -97,7 +97,8 @@ class RealTimeService : Hub
 
     public override async Task OnDisconnectedAsync(Exception exception)
     {
-        ProgramConnections.TryRemove(Context.ConnectionId, out _);
+        if (ProgramConnections.TryRemove(Context.ConnectionId, out _))
+            Console.WriteLine("HUB program left");
         if (SmartClientSessions.TryRemove(Context.ConnectionId, out string session))
         {
             Console.WriteLine($"HUB smart client left, session {session}");

@@ -175,6 +175,13 @@ namespace BisClientProxyWcfServer
                 {
                     BisLogger.Instance.WriteNormal("SC Connecting RealTimeService... {0}", pushServiceurl);
 
+                    if (ServiceConnection != null)
+                    {
+                        // the replaced connection is stopped without reconnecting
+                        ServiceConnection.Closed -= ServiceConnection_Closed;
+                        await ServiceConnection.DisposeAsync();
+                    }
+
                     ServiceConnection = new HubConnectionBuilder()
                          .WithUrl(pushServiceurl, options =>
                          {
@@ -226,7 +233,7 @@ namespace BisClientProxyWcfServer
         /// <remarks>
         /// This method is responsible for reconnecting RealTimeService when connection is lost or closed.
         /// </remarks>
-        private static async Task CheckAndReconnect(bool IsCallAwait = false)
+        private static async Task CheckAndReconnect(bool IsCallAwait = true)
         {
             if (ServiceConnection == null ||
                 (ServiceConnection != null && ServiceConnection.State == HubConnectionState.Disconnected))
@@ -287,11 +294,20 @@ namespace BisClientProxyWcfServer
                 // renew the token by reestablishing the RTS connection
                 BisLogger.Instance.WriteNormal("SC Renewing RealTimeService connection");
 
-                await ConnectHub(true);
+                await semaphore.WaitAsync();
+
+                try
+                {
+                    await ConnectHub(true);
+                }
+                finally
+                {
+                    semaphore.Release();
+                }
             }
             else
             {
-                await CheckAndReconnect(false);
+                await CheckAndReconnect(true);
             }
         }
 

@@ -322,7 +322,7 @@ namespace BisClientProxyWcfServer
                     connection.ClientProxy.Authentication.SubscribeBisServerStatus(OnBisServerStatusChanged);
                     connection.ClientProxy.Authentication.LogoffOnBISDisconnected(IndicateBisDisconnected);
                     if (username.Contains("\\"))
-                        username = username.Substring(username.IndexOf('\\'), username.Length - username.IndexOf('\\'));
+                        username = username.Substring(username.IndexOf('\\') + 1);
 
                     SetInternalClientProperties(connection, username);
                     if (connection.IsWebClient)
@@ -396,7 +396,7 @@ namespace BisClientProxyWcfServer
                 _ClientComputer = myComputer;
 
                 if (username.Contains("\\"))
-                    username = username.Substring(username.IndexOf('\\'), username.Length - username.IndexOf('\\'));
+                    username = username.Substring(username.IndexOf('\\') + 1);
 
                 WcfTracer.Instance.TraceInputWithComputer(_ClientComputer, "CheckUserAuthentication ({0}): username: {1}, timeoutSeconds:{2}", id, username, timeoutSeconds);
 

@@ -212,7 +212,7 @@ namespace BisClientProxyWcfServer
         {
             BisLogger.Instance.WriteNormal("ManagerMain: OnStop");
 
-            string serviceUri = _ClientProxyServiceHost.Description.Endpoints.First().Address.ToString();
+            string serviceUri = _ClientProxyServiceHost?.Description.Endpoints.FirstOrDefault()?.Address.ToString();
 
             //send notification to all smart client about Wcf Server shut down
             Task task = Task.Run(async () =>
