@@ -797,7 +797,7 @@ namespace BisClientProxyWcfServer
                         lock (_Connections)
                         {
                             connection.SessionExpiryTime = Expirationtime;
-                            connection.SessionExpiryWarningTime = Convert.ToDouble(Convert.ToDecimal(Expirationtime) * (Convert.ToDecimal(Convert.ToInt32(ConfigurationManager.AppSettings["SessionExpirationWarNotif"])) / 100m));
+                            connection.SessionExpiryWarningTime = Convert.ToDouble(Convert.ToDecimal(Expirationtime) * (Convert.ToDecimal(Convert.ToInt32(ConfigurationManager.AppSettings[NotificationDeclares.APP_CONF_SSN_EXPIRATION_WAR_NOTIF])) / 100m));
                             connection.SessionLastRefreshDateTime = DateTime.Now;
                         }
                     }

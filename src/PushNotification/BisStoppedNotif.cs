@@ -16,7 +16,7 @@ namespace BisClientProxyWcfServer.PushNotification
 
         public string GetApiMethod()
         {
-            return ConfigurationManager.AppSettings["PNSActnnMthdSendNotifBySub"].ToString();
+            return ConfigurationManager.AppSettings[NotificationDeclares.APP_CONF_PNS_ACT_MTHD_SEND_NOTIF_BY_SUB].ToString();
         }
 
         public string GetPayload()

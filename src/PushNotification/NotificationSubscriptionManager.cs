@@ -30,7 +30,7 @@ namespace BisClientProxyWcfServer.PushNotification
         static NotificationSubscriptionManager()
         {
             // to add more layes of security an application name and purpose name is used
-            protector = DataProtectionProvider.Create("BISClientProxy").CreateProtector(NotificationSubscriptionManager.protectionPurpose);
+            protector = DataProtectionProvider.Create(NotificationDeclares.APP_NAME).CreateProtector(NotificationSubscriptionManager.protectionPurpose);
             filePath = AppDomain.CurrentDomain.BaseDirectory + NotificationDeclares.NOTIFICATION_SUBSCRIPTION_FILE_LOCATION;
         }
 
@@ -41,7 +41,7 @@ namespace BisClientProxyWcfServer.PushNotification
         {
             Dictionary<string, string> notificationSubscriptionList = new Dictionary<string, string>();
             // new implementation for version 1.0
-            IDataProtector protector = DataProtectionProvider.Create("BISClientProxy").CreateProtector(NotificationSubscriptionManager.protectionPurpose);
+            IDataProtector protector = DataProtectionProvider.Create(NotificationDeclares.APP_NAME).CreateProtector(NotificationSubscriptionManager.protectionPurpose);
 
             if (File.Exists(filePath))
             {

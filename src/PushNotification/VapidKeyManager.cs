@@ -31,8 +31,8 @@ namespace BisClientProxyWcfServer.PushNotification
         static VapidKeyManager()
         {
             //Create Protector
-            protector = DataProtectionProvider.Create("BISClientProxy").CreateProtector(protectionPurpose);
-            filePath = AppDomain.CurrentDomain.BaseDirectory + "Vapid.store";
+            protector = DataProtectionProvider.Create(NotificationDeclares.APP_NAME).CreateProtector(protectionPurpose);
+            filePath = AppDomain.CurrentDomain.BaseDirectory + NotificationDeclares.NOTIFICATION_VAPID_FILE_LOCATION;
         }
 
         public async Task<string> GetVapidDetails()
@@ -78,7 +78,7 @@ namespace BisClientProxyWcfServer.PushNotification
         {
             string vapidDetailsToReturn = null;
 
-            IDataProtector protector = DataProtectionProvider.Create("BISClientProxy").CreateProtector(protectionPurpose);
+            IDataProtector protector = DataProtectionProvider.Create(NotificationDeclares.APP_NAME).CreateProtector(protectionPurpose);
 
             if (File.Exists(filePath))
             {
@@ -130,13 +130,13 @@ namespace BisClientProxyWcfServer.PushNotification
             try
             {
                 var token = await PushService.GetToken();
-                var vapidUrl = Declares.GetFormattedUrl(ConfigurationManager.AppSettings["PNServiceURL"].ToString()) + ConfigurationManager.AppSettings["PNSActnMthdGetVapid"].ToString();
+                var vapidUrl = Declares.GetFormattedUrl(ConfigurationManager.AppSettings[NotificationDeclares.APP_CONF_PNS_SERVICE_URL].ToString()) + ConfigurationManager.AppSettings[NotificationDeclares.APP_CONF_PNS_ACT_MTHD_GET_VAPID].ToString();
                 WcfTracer.Instance.Trace("SC Connecting to PushNotificationService service - {0} for vapid details", vapidUrl);
                 if (token != null && token != string.Empty)
                 {
                     HttpClient httpClient = new HttpClient();
                     httpClient.Timeout = new TimeSpan(0, 0, connectionTimeout);
-                    httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                    httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(NotificationDeclares.NOTIF_BEARER_HDR, token);
                     var request = new HttpRequestMessage(HttpMethod.Get, vapidUrl);
                     var response = await httpClient.SendAsync(request);
                     if (response.IsSuccessStatusCode)
