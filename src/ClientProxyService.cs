@@ -261,8 +261,8 @@ namespace BisClientProxyWcfServer
                             Task.Run(async () =>
                             {
                                 bool notificationSent = await PushNotificationService.SendNotification(NotificationFactory.NotificationType.TOKEN_EXPIRED, notificationSubscription);
-                                NotificationSubscriptionManager _notificationSubscriptionManager = new NotificationSubscriptionManager();
-                                _notificationSubscriptionManager.RemoveNotificationSubscription(SessionId);
+                                NotificationSubscriptionManager notificationSubscriptionManager = new NotificationSubscriptionManager();
+                                notificationSubscriptionManager.RemoveNotificationSubscription(SessionId);
                                 if (notificationSent)
                                 {
                                     Bis.Core.BisLogger.Instance.WriteNormal(String.Format("SC {0} notification sent to SessionId {1}", NotificationFactory.NotificationType.TOKEN_EXPIRED, SessionId));
@@ -330,7 +330,7 @@ namespace BisClientProxyWcfServer
                         connection.ClientProxy.Authentication.AutoReconnectPeriodSeconds = 10;
                         connection.SessionLastRefreshDateTime = connection.SessionLogonDateTime = DateTime.Now;
                         connection.LoginOperatorName = username;
-                        connection.ClientProxy.Authentication.LogoffOnBISDisconnected(LoggOffOnBisDisconnected);
+                        connection.ClientProxy.Authentication.LogoffOnBISDisconnected(LogOffOnBisDisconnected);
                     }
                 }
 
@@ -576,11 +576,11 @@ namespace BisClientProxyWcfServer
             if (retIp == null)
             {
                 string hostname = entry == null ? input : entry.HostName;
-                int indexPoint1 = hostname.IndexOf('.');
+                int firstDotIndex = hostname.IndexOf('.');
                 string hostnameWithoutDomain = string.Empty;
-                if (indexPoint1 > 0)
+                if (firstDotIndex > 0)
                 {
-                    hostnameWithoutDomain = hostname.Substring(0, indexPoint1);
+                    hostnameWithoutDomain = hostname.Substring(0, firstDotIndex);
                 }
                 if (String.IsNullOrEmpty(hostnameWithoutDomain))
                 {
@@ -658,7 +658,7 @@ namespace BisClientProxyWcfServer
             }
         }
 
-        private void LoggOffOnBisDisconnected()
+        private void LogOffOnBisDisconnected()
         {
             try
             {
@@ -748,8 +748,8 @@ namespace BisClientProxyWcfServer
                         BisLogger.Instance.WriteNormal("SC Session '{0}' logged off successfully from host {1}", sessionId, connection.ClientComputer);
                         if (!string.IsNullOrEmpty(notificationSubInfo))
                         {
-                            NotificationSubscriptionManager _notificationSubscriptionManager = new NotificationSubscriptionManager();
-                            _notificationSubscriptionManager.RemoveNotificationSubscription(sessionId);
+                            NotificationSubscriptionManager notificationSubscriptionManager = new NotificationSubscriptionManager();
+                            notificationSubscriptionManager.RemoveNotificationSubscription(sessionId);
                         }
                     }
                 }
@@ -1192,8 +1192,8 @@ namespace BisClientProxyWcfServer
             {
                 if (string.IsNullOrEmpty(_VAPIDKey))
                 {
-                    VapidKeyManager _vapidKeyManager = new VapidKeyManager();
-                    _VAPIDKey = _vapidKeyManager.GetVapidkey().Result;
+                    VapidKeyManager vapidKeyManager = new VapidKeyManager();
+                    _VAPIDKey = vapidKeyManager.GetVapidkey().Result;
                 }
                 result = _VAPIDKey;
             }
@@ -1211,8 +1211,8 @@ namespace BisClientProxyWcfServer
 
             try
             {
-                NotificationSubscriptionManager _notificationSubscriptionManager = new NotificationSubscriptionManager();
-                _notificationSubscriptionManager.AddNotificationSubscription(_SessionId, subscription);
+                NotificationSubscriptionManager notificationSubscriptionManager = new NotificationSubscriptionManager();
+                notificationSubscriptionManager.AddNotificationSubscription(_SessionId, subscription);
                 GetCurrentConnection().NotificationSubInfo = subscription;
                 BisLogger.Instance.WriteNormal("WCFServer: PushNotification - Enabled");
                 notificationStatus = true;
@@ -1231,8 +1231,8 @@ namespace BisClientProxyWcfServer
 
             try
             {
-                NotificationSubscriptionManager _notificationSubscriptionManager = new NotificationSubscriptionManager();
-                _notificationSubscriptionManager.RemoveNotificationSubscription(_SessionId);
+                NotificationSubscriptionManager notificationSubscriptionManager = new NotificationSubscriptionManager();
+                notificationSubscriptionManager.RemoveNotificationSubscription(_SessionId);
                 GetCurrentConnection().NotificationSubInfo = string.Empty;
                 BisLogger.Instance.WriteNormal("WCFServer: PushNotification - Disabled");
                 notificationStatus = true;
@@ -1304,22 +1304,22 @@ namespace BisClientProxyWcfServer
                 {
                     throw new FaultException("WCFServer: GetFile - Invalid file path", new FaultCode(BAD_REQUEST));
                 }
-                string slashCodePath = RegistryHelper.GetInstallationPathFromRegistry();
+                string folderPath = RegistryHelper.GetInstallationPathFromRegistry();
                 string referenceDocumentPath = @"\Logbook_Referenced_Docs\";
                 if (!filePath.ToLower().StartsWith(referenceDocumentPath.ToLower()))
                 {
-                    slashCodePath = slashCodePath + RUNTIME_CONFIG;
+                    folderPath = folderPath + RUNTIME_CONFIG;
                 }
-                if (!Directory.Exists(slashCodePath))
+                if (!Directory.Exists(folderPath))
                 {
-                    throw new FaultException("WCFServer: GetFile - Folder '" + slashCodePath + "' not exist: ", new FaultCode(BAD_REQUEST));
+                    throw new FaultException("WCFServer: GetFile - Folder '" + folderPath + "' not exist: ", new FaultCode(BAD_REQUEST));
                 }
-                string slashCodeFilePath = slashCodePath + @"\" + filePath;
-                if (!File.Exists(slashCodeFilePath))
+                string fullFilePath = folderPath + @"\" + filePath;
+                if (!File.Exists(fullFilePath))
                 {
                     throw new FaultException("WCFServer: GetFile - File '" + filePath + "' not exist: ", new FaultCode(BAD_REQUEST));
                 }
-                data = File.ReadAllBytes(slashCodeFilePath);
+                data = File.ReadAllBytes(fullFilePath);
             }
             catch (FaultException f)
             {

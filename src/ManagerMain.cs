@@ -48,7 +48,7 @@ namespace BisClientProxyWcfServer
         {
             try
             {
-                string exeConfigPath = System.Environment.GetCommandLineArgs()[0];
+                string exePath = System.Environment.GetCommandLineArgs()[0];
 
                 System.Configuration.Configuration config =
                     ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
@@ -70,7 +70,7 @@ namespace BisClientProxyWcfServer
                     }
                 }
 
-                FileAttributes fileAttributes = File.GetAttributes(exeConfigPath);
+                FileAttributes fileAttributes = File.GetAttributes(exePath);
                 fileAttributes = fileAttributes & ~FileAttributes.ReadOnly;
                 File.SetAttributes(config.FilePath, fileAttributes);
                 doc.Save(config.FilePath);
@@ -101,7 +101,7 @@ namespace BisClientProxyWcfServer
                     lock (_lockStartStop)
                     {
                         string serviceUri = string.Empty;
-                        string serviceUri2 = string.Empty;
+                        string alarmServiceUri = string.Empty;
                         try
                         {
                             serviceUri = _ClientProxyServiceHost.Description.Endpoints.First().Address.ToString();
@@ -131,11 +131,11 @@ namespace BisClientProxyWcfServer
                                 ServiceEndpoint alarmSEP = _AlarmMessagesProxyServiceHost.AddServiceEndpoint(typeof(IAlarmMessageWcfProcessing), endPoint.Binding, newAddress);
                                 AddAlarmsServiceConfiguration(alarmSEP);
                             }
-                            serviceUri2 = _AlarmMessagesProxyServiceHost.Description.Endpoints.First().Address.ToString();
+                            alarmServiceUri = _AlarmMessagesProxyServiceHost.Description.Endpoints.First().Address.ToString();
                             _AlarmMessagesProxyServiceHost.Open();
-                            BisLogger.Instance.WriteNormal("AlarmMessagesProxy WCF Server: Start successfully: " + serviceUri2);
-                            Console.WriteLine("AlarmMessagesProxy WCF Server: Start successfull: " + serviceUri2);
-                            BisLogger.Instance.WriteNormal("AlarmMessagesProxy WCF Server:  {0} started !", serviceUri2);
+                            BisLogger.Instance.WriteNormal("AlarmMessagesProxy WCF Server: Start successfully: " + alarmServiceUri);
+                            Console.WriteLine("AlarmMessagesProxy WCF Server: Start successfull: " + alarmServiceUri);
+                            BisLogger.Instance.WriteNormal("AlarmMessagesProxy WCF Server:  {0} started !", alarmServiceUri);
 
                             //start wcf smart client initialization
                             SmartClientInitialization();
@@ -145,7 +145,7 @@ namespace BisClientProxyWcfServer
                         }
                         catch (Exception ex)
                         {
-                            var error = string.Format("AlarmMessagesProxy WCF Server: {0}: Start failed: {1}", serviceUri2, ex.ToString());
+                            var error = string.Format("AlarmMessagesProxy WCF Server: {0}: Start failed: {1}", alarmServiceUri, ex.ToString());
                             Console.WriteLine(error);
                             BisLogger.Instance.WriteError(error);
                         }

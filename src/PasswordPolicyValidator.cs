@@ -76,27 +76,27 @@ namespace BisClientProxyWcfServer
             foreach (Match match in extractSequence.Matches(password.ToLower()))
             {
                 string sequence = match.Value;
-                int increamentSequenceCount = 0;
-                int decreamentSequenceCount = 0;
+                int downwardSequenceCount = 0;
+                int upwardSequenceCount = 0;
                 for (int i = 0; i <= sequence.Length - 2; i++)
                 {
                     if ((sequence[i] - 1) == sequence[i + 1])
                     {
-                        increamentSequenceCount += 1;
-                        decreamentSequenceCount = 0;
+                        downwardSequenceCount += 1;
+                        upwardSequenceCount = 0;
                     }
                     else if ((sequence[i] + 1) == sequence[i + 1])
                     {
-                        decreamentSequenceCount += 1;
-                        increamentSequenceCount = 0;
+                        upwardSequenceCount += 1;
+                        downwardSequenceCount = 0;
                     }
                     else
                     {
-                        increamentSequenceCount = 0;
-                        decreamentSequenceCount = 0;
+                        downwardSequenceCount = 0;
+                        upwardSequenceCount = 0;
                     }
 
-                    if (increamentSequenceCount == ALLOWED_SEQUENCE_COUNT || decreamentSequenceCount == ALLOWED_SEQUENCE_COUNT)
+                    if (downwardSequenceCount == ALLOWED_SEQUENCE_COUNT || upwardSequenceCount == ALLOWED_SEQUENCE_COUNT)
                     {
                         isPasswordSequencePolicyViolated = true;
                         break;

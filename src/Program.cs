@@ -34,22 +34,22 @@ namespace BisClientProxyWcfServer
         if ("-x" == args[0].ToLower())
           _bRunAsService = false;
       }
-      var _managerMain = new ManagerMain();
+      var managerMain = new ManagerMain();
       if (_bRunAsService)
       {
         BisClientProxyFactory.Factory.InitLogging("BisClientProxyWcfServerService");
-        ServiceBase.Run(new WinService(_managerMain));
+        ServiceBase.Run(new WinService(managerMain));
       }
       else
       {
         BisClientProxyFactory.Factory.InitLogging("BisClientProxyWcfServerConsole");
-        var winConsole = new WinConsole(_managerMain);
+        var winConsole = new WinConsole(managerMain);
         winConsole.Run();
         Console.WriteLine("Press Return to terminate...");
         Console.In.ReadLine();
-        _managerMain.OnStop();
+        managerMain.OnStop();
       }
-      _managerMain.WaitForShutdown();
+      managerMain.WaitForShutdown();
     }
 
     static void Main(string[] args)

@@ -274,13 +274,13 @@ namespace BisClientProxyWcfServer
         /// <summary>
         /// Checks the expiration and decide what to do 
         /// </summary>
-        /// <param name="inetrval">Time interval(in seconds)</param>
-        public static async Task CheckExpirationAndReconnect(int inetrval)
+        /// <param name="interval">Time interval(in seconds)</param>
+        public static async Task CheckExpirationAndReconnect(int interval)
         {
             lock (tokenExpirationTimeLock)
             {
                 // The token expiration will be decremented by the interval(in seconds) every time keep alive succeeds
-                tokenExpirationTime -= inetrval;
+                tokenExpirationTime -= interval;
             }
 
             if (expirationThreshold == null)
