@@ -239,7 +239,6 @@ namespace BisClientProxyWcfServer
         {
             WcfTracer.Instance.TraceInputWithComputer(_ClientComputer, "SetAlarmMessageToWorkflow", new object[] { });
 
-            var msgSessionId = OperationContext.Current.SessionId;
             WcfClientConnection connection = ClientProxyService.GetSessionIdConnection(_ClientProxySession);
             if (connection != null)
             {
@@ -326,7 +325,6 @@ namespace BisClientProxyWcfServer
         /// </summary>
         public void UnsubscribeAlarmMessages()
         {
-            var msgSessionId = OperationContext.Current.SessionId;
             WcfTracer.Instance.TraceInputWithComputer(_ClientComputer, "UnsubscribeAlarmMessages", new object[] { });
 
             WcfClientConnection connection = ClientProxyService.GetSessionIdConnection(_ClientProxySession);

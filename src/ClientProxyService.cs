@@ -1129,7 +1129,7 @@ namespace BisClientProxyWcfServer
 
                 using (Microsoft.Win32.RegistryKey rKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path))
                 {
-                    bool result = new bool();
+                    bool result;
                     if (rKey != null && (rKey.GetValue(key) != null) && bool.TryParse(Convert.ToString(rKey.GetValue(key)), out result))
                         isDisabledDefaultPasswordChange = Convert.ToBoolean(rKey.GetValue(key));
                 }

@@ -171,13 +171,13 @@ namespace BisClientProxyWcfServer
                 WcfTracer.Instance.Trace("Resource value for BIS stop msg : " + Resource.NOTIF_BIS_STOP_MSG + " ");
 
                 //Connect to hub to receive signalr event
-                Task task1 = Task.Run(async () =>
+                Task.Run(async () =>
                 {
                     await PushService.ConnectHub(false);
                 });
 
                 //Send notification to all client For BIS Login if any subscription exists. 
-                Task task2 = Task.Run(async () =>
+                Task.Run(async () =>
                 {
                     NotificationSubscriptionManager subscriptionManager = new NotificationSubscriptionManager();
 
@@ -215,7 +215,7 @@ namespace BisClientProxyWcfServer
             string serviceUri = _ClientProxyServiceHost?.Description.Endpoints.FirstOrDefault()?.Address.ToString();
 
             //send notification to all smart client about Wcf Server shut down
-            Task task = Task.Run(async () =>
+            Task.Run(async () =>
              {
                  await PushService.SendLogOffOnWCFShutdownToHub();
                 _ShutdownToHub.Set();

@@ -40,8 +40,6 @@ namespace BisClientProxyWcfServer.PushNotification
         public Dictionary<string, string> GetNotificationSubscriptionListFromFile() 
         {
             Dictionary<string, string> notificationSubscriptionList = new Dictionary<string, string>();
-            // new implementation for version 1.0
-            IDataProtector protector = DataProtectionProvider.Create(NotificationDeclares.APP_NAME).CreateProtector(NotificationSubscriptionManager.protectionPurpose);
 
             if (File.Exists(filePath))
             {
@@ -154,7 +152,7 @@ namespace BisClientProxyWcfServer.PushNotification
             bool isResult = false;
             if (File.Exists(filePath))
             {
-                isResult= GetNotificationSubscriptionListFromFile().Count > 0 ? true : false;
+                isResult= GetNotificationSubscriptionListFromFile().Count > 0;
             }
             return isResult ;
         }

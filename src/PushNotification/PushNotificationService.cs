@@ -37,7 +37,7 @@ namespace BisClientProxyWcfServer.PushNotification
             {
                 // push notification service token
                 string token =await PushService.GetToken();
-                string pnApiUrl = BisBase.Core.Declares.GetFormattedUrl((ConfigurationManager.AppSettings[NotificationDeclares.APP_CONF_PNS_SERVICE_URL].ToString()));
+                string pnApiUrl = BisBase.Core.Declares.GetFormattedUrl(ConfigurationManager.AppSettings[NotificationDeclares.APP_CONF_PNS_SERVICE_URL].ToString());
                
                 if (token != null && token != string.Empty) 
                 {

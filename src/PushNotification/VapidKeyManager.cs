@@ -78,8 +78,6 @@ namespace BisClientProxyWcfServer.PushNotification
         {
             string vapidDetailsToReturn = null;
 
-            IDataProtector protector = DataProtectionProvider.Create(NotificationDeclares.APP_NAME).CreateProtector(protectionPurpose);
-
             if (File.Exists(filePath))
             {
                 lock (fileHandlingLock)
