@@ -48,8 +48,6 @@ namespace BisClientProxyWcfServer
         {
             try
             {
-                string exePath = System.Environment.GetCommandLineArgs()[0];
-
                 System.Configuration.Configuration config =
                     ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 XDocument doc = XDocument.Load(config.FilePath);
@@ -70,7 +68,7 @@ namespace BisClientProxyWcfServer
                     }
                 }
 
-                FileAttributes fileAttributes = File.GetAttributes(exePath);
+                FileAttributes fileAttributes = File.GetAttributes(config.FilePath);
                 fileAttributes = fileAttributes & ~FileAttributes.ReadOnly;
                 File.SetAttributes(config.FilePath, fileAttributes);
                 doc.Save(config.FilePath);
@@ -126,7 +124,7 @@ namespace BisClientProxyWcfServer
                                 ServiceEndpoint endPoint = _ClientProxyServiceHost.Description.Endpoints.First();
                                 string address = endPoint.Address.Uri.ToString();
                                 int port = endPoint.Address.Uri.Port + 2;
-                                string newAddress = address.Replace(endPoint.Address.Uri.Port.ToString(), port.ToString());
+                                string newAddress = new UriBuilder(address) { Port = port }.Uri.ToString();
                                 _AlarmMessagesProxyServiceHost = new ServiceHost(typeof(AlarmMessagesProxyService));
                                 ServiceEndpoint alarmSEP = _AlarmMessagesProxyServiceHost.AddServiceEndpoint(typeof(IAlarmMessageWcfProcessing), endPoint.Binding, newAddress);
                                 AddAlarmsServiceConfiguration(alarmSEP);
@@ -193,7 +191,7 @@ namespace BisClientProxyWcfServer
                     {
                         BisLogger.Instance.WriteNormal(string.Format("No subscription exist to send {0} notification", NotificationFactory.NotificationType.LOGIN_REQUIRED));
                     }
-                });
+                }).ContinueWith(task => BisLogger.Instance.WriteError(task.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch(Exception ex)
             {
@@ -236,8 +234,9 @@ namespace BisClientProxyWcfServer
                         {
                             ClientProxyService.Shutdown();
                             _ClientProxyServiceHost.Close();
-                            _AlarmMessagesProxyServiceHost.Close();
                         }
+                        if (_AlarmMessagesProxyServiceHost?.State == CommunicationState.Opened)
+                            _AlarmMessagesProxyServiceHost.Close();
                     }
                     BisLogger.Instance.WriteNormal("Wcf Server  {0} stopped !", serviceUri);
                 }
