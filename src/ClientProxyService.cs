@@ -237,7 +237,7 @@ namespace BisClientProxyWcfServer
             try
             {
                 connectionToClose = GetConnectionBySessionId(SessionId);
-                notificationSubscription = connectionToClose.NotificationSubInfo;
+                notificationSubscription = connectionToClose?.NotificationSubInfo;
                 if (connectionToClose != null)
                 {
                     SessionId = connectionToClose.SessionId;
@@ -379,6 +379,7 @@ namespace BisClientProxyWcfServer
 
         public BisClientProxyInterfaces.Authentication.AuthenticationResult CheckUserAuthentication(string myComputer, string username, string password, int timeoutSeconds)
         {
+            WcfClientConnection tmpConnection = null;
             try
             {
                 string IPAddressString;
@@ -400,7 +401,7 @@ namespace BisClientProxyWcfServer
 
                 WcfTracer.Instance.TraceInputWithComputer(_ClientComputer, "CheckUserAuthentication ({0}): username: {1}, timeoutSeconds:{2}", id, username, timeoutSeconds);
 
-                WcfClientConnection tmpConnection = new WcfClientConnection(Factory.CreateNewClient(myComputer), null, id, myComputer);
+                tmpConnection = new WcfClientConnection(Factory.CreateNewClient(myComputer), null, id, myComputer);
                 Bis.Core.BisLogger.Instance.WriteNormal("{0} | ClientProxy WCF Server: CheckUserAuthentication, new user authentication ! ", myComputer);
 
                 BisClientProxyInterfaces.Authentication.AuthenticationResult result = tmpConnection.ClientProxy.Authentication.CheckUserAuthentication(null, username, password, timeoutSeconds, IPAddressString);
@@ -421,12 +422,15 @@ namespace BisClientProxyWcfServer
             {
                 Bis.Core.BisLogger.Instance.WriteError("{0} | ClientProxy WCF Server: CheckUserAuthentication, Exception: {1} ! ", myComputer, exception.Message);
                 Bis.Core.BisLogger.Instance.WriteError(exception.ToString());
+                if (tmpConnection != null)
+                    tmpConnection.Shutdown();
                 return null;
             }
         }
 
         public BisClientProxyInterfaces.Authentication.AuthenticationResult ChangePassword(string myComputer, string username, string oldPassword, string newPassword, int timeoutSeconds)
         {
+            WcfClientConnection tmpConnection = null;
             try
             {
                 BisClientProxyInterfaces.Authentication.AuthenticationResult result;
@@ -464,7 +468,7 @@ namespace BisClientProxyWcfServer
 
                 WcfTracer.Instance.TraceInputWithComputer(_ClientComputer, "ChangePassword ({0}): username: {1}, timeoutSeconds:{2}", id, username, timeoutSeconds);
 
-                WcfClientConnection tmpConnection = new WcfClientConnection(Factory.CreateNewClient(myComputer), null, id, myComputer);
+                tmpConnection = new WcfClientConnection(Factory.CreateNewClient(myComputer), null, id, myComputer);
                 result = tmpConnection.ClientProxy.Authentication.ChangePassword(null, username, oldPassword, newPassword, timeoutSeconds, IPAddressString);
 
                 if (null != result)
@@ -490,6 +494,8 @@ namespace BisClientProxyWcfServer
             {
                 Bis.Core.BisLogger.Instance.WriteError("{0} | ClientProxy WCF Server: ChangePassword, Exception: {1} ! ", myComputer, exception.Message);
                 Bis.Core.BisLogger.Instance.WriteError(exception.ToString());
+                if (tmpConnection != null)
+                    tmpConnection.Shutdown();
                 return null;
             }
         }
@@ -845,10 +851,13 @@ namespace BisClientProxyWcfServer
         public static List<string> GetWebClientSession()
         {
             List<string> sessionList = new List<string>();
-            _Connections.Where(x => x.Value.IsWebClient).ToList().ForEach(x =>
+            lock (_Connections)
             {
-                sessionList.Add(x.Value.SessionId);
-            });
+                _Connections.Where(x => x.Value.IsWebClient).ToList().ForEach(x =>
+                {
+                    sessionList.Add(x.Value.SessionId);
+                });
+            }
             return sessionList;
         }
 

@@ -267,7 +267,7 @@ namespace BisClientProxyWcfServer
 			WcfTracer.Instance.TraceOutputWithComputer(ClientComputer, "States-OnPing: {0}", _PingNumber);
 			try
 			{
-				bool returnCallback = BisClientProxyCallBacks.OnPing(_PingNumber++);
+				bool returnCallback = BisClientProxyCallBacks.OnPing(System.Threading.Interlocked.Increment(ref _PingNumber) - 1);
 				WcfTracer.Instance.TraceOutputWithComputer(ClientComputer, "  States-OnPing returned {0}", returnCallback);
 			}
 			catch (Exception exception)
@@ -286,7 +286,7 @@ namespace BisClientProxyWcfServer
 			{
 				if (this.AlarmMessageCallbacks != null)
 				{
-					bool returnCallback = this.AlarmMessageCallbacks.OnPing(_PingNumber++);
+					bool returnCallback = this.AlarmMessageCallbacks.OnPing(System.Threading.Interlocked.Increment(ref _PingNumber) - 1);
 					WcfTracer.Instance.TraceOutputWithComputer(ClientComputer, "  Alarms-OnPing returned {0}", returnCallback);
 				}
 			}

@@ -74,7 +74,29 @@ namespace BisClientProxyWcfServer.Tests
                 Assert.Equal(ELogonResult.Ok, client.Proxy.CheckUserAuthentication("127.0.0.1", "BIS\\operator", "Secur1ty!", 30).ELogonResult);
                 Assert.Equal(ELogonResult.eUnknownUserOrWrongPassword, client.Proxy.CheckUserAuthentication("127.0.0.1", "operator", "wrong", 30).ELogonResult);
                 Assert.Null(client.Proxy.ReadLogonData());
+                Assert.False(LeavesAConnectionAtAStoppedBisServer(() => Assert.Null(client.Proxy.CheckUserAuthentication("127.0.0.1", "operator", "Secur1ty!", 30))));
             }
+        }
+
+        /// <summary>
+        /// Runs <paramref name="call"/> while the BIS server is stopped; tells whether it left a connection of the program
+        /// running, seen by the ping that such a connection tries every 10 seconds.
+        /// </summary>
+        private static bool LeavesAConnectionAtAStoppedBisServer(Action call)
+        {
+            string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BisServer.json");
+            File.Move(dataFile, dataFile + ".stopped");
+            try
+            {
+                call();
+            }
+            finally
+            {
+                File.Move(dataFile + ".stopped", dataFile);
+            }
+            int mark = ProgramFixture.Output.Mark;
+            Thread.Sleep(11000);
+            return ProgramFixture.Output.Lines(mark).Any(line => line.Contains("Callback is not configured, States-OnPing() not called"));
         }
 
         [Fact]
@@ -85,6 +107,7 @@ namespace BisClientProxyWcfServer.Tests
                 Assert.Equal(ELogonResult.eActiveDirectoryPasswordChangeFailed, client.Proxy.ChangePassword("127.0.0.1", "DOMAIN\\manager", "M4nager#Bis", "N3w!Passw0rd", 30).ELogonResult);
                 Assert.Equal(ELogonResult.ePasswordPolicyNotMet, client.Proxy.ChangePassword("127.0.0.1", "manager", "M4nager#Bis", "weak", 30).ELogonResult);
                 Assert.Equal(ELogonResult.eUnknownUserOrWrongPassword, client.Proxy.ChangePassword("127.0.0.1", "manager", "wrong", "N3w!Passw0rd", 30).ELogonResult);
+                Assert.False(LeavesAConnectionAtAStoppedBisServer(() => Assert.Null(client.Proxy.ChangePassword("127.0.0.1", "manager", "M4nager#Bis", "N3w!Passw0rd", 30))));
                 Assert.Equal(ELogonResult.Ok, client.Proxy.ChangePassword("127.0.0.1", "manager", "M4nager#Bis", "N3w!Passw0rd", 30).ELogonResult);
                 try
                 {

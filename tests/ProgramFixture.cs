@@ -5,6 +5,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -29,9 +30,11 @@ namespace BisClientProxyWcfServer.Tests
     {
         internal readonly ManagerMain Manager = new ManagerMain();
         public readonly StandInServers Servers = new StandInServers();
+        public static readonly ProgramOutput Output = new ProgramOutput(Console.Out);
 
         public ProgramFixture()
         {
+            Console.SetOut(Output);
             Servers.Start();
             // The program keeps its stores beside itself, named from its base directory as it names them
             File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Vapid.store");
@@ -132,6 +135,44 @@ namespace BisClientProxyWcfServer.Tests
             }
             while (DateTime.Now < end);
             throw new TimeoutException("The stand-in servers wrote no such line");
+        }
+    }
+
+    /// <summary>The program's standard output (its log and trace lines): passed on, and kept.</summary>
+    public class ProgramOutput : TextWriter
+    {
+        private readonly TextWriter _Console;
+        private readonly List<string> _Lines = new List<string>();
+
+        public ProgramOutput(TextWriter console)
+        {
+            _Console = console;
+        }
+
+        public override Encoding Encoding
+        {
+            get { return _Console.Encoding; }
+        }
+
+        public int Mark
+        {
+            get { lock (_Lines) return _Lines.Count; }
+        }
+
+        public override void Write(char value)
+        {
+            _Console.Write(value);
+        }
+
+        public override void WriteLine(string value)
+        {
+            _Console.WriteLine(value);
+            lock (_Lines) _Lines.Add(value);
+        }
+
+        public List<string> Lines(int from)
+        {
+            lock (_Lines) return _Lines.Skip(from).ToList();
         }
     }
 
