@@ -316,7 +316,7 @@ namespace BisClientProxyWcfServer
         /// </summary>
         private static async Task AssignToken()
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             HttpResponseMessage response = null;
 
@@ -326,7 +326,7 @@ namespace BisClientProxyWcfServer
 
                 BisLogger.Instance.WriteNormal("SC Connecting Id service... {0}", IdServiceurl);
 
-                HttpRequestMessage request = new HttpRequestMessage
+                using HttpRequestMessage request = new HttpRequestMessage
                 {
                     Method = HttpMethod.Post,
                     RequestUri = new Uri(IdServiceurl)
@@ -380,6 +380,10 @@ namespace BisClientProxyWcfServer
                 }
 
                 BisLogger.Instance.WriteError(errorMessage, error);
+            }
+            finally
+            {
+                response?.Dispose();
             }
         }
 

@@ -56,6 +56,20 @@ namespace BisClientProxyWcfServer.Tests
             using (var web = new TestClient())
             {
                 string session = web.WebLogon();
+                // No details from the push service (a token that it refuses) and none stored: no key
+                FieldInfo token = typeof(PushService).GetField("token", BindingFlags.NonPublic | BindingFlags.Static);
+                object issued = token.GetValue(null);
+                typeof(VapidKeyManager).GetField("_vapidDetails", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Vapid.store");
+                token.SetValue(null, "not-issued");
+                try
+                {
+                    Assert.Null(web.Proxy.GetVAPIDKey());
+                }
+                finally
+                {
+                    token.SetValue(null, issued);
+                }
                 string publicKey = web.Proxy.GetVAPIDKey();
                 _Servers.WaitForLine(line => line == "PUSH VAPID public key " + publicKey);
                 Assert.DoesNotContain(publicKey, File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "Vapid.store"));
@@ -207,6 +221,14 @@ namespace BisClientProxyWcfServer.Tests
             // Sessions that subscribe at the same time all keep their subscription
             Parallel.For(0, 8, i => new NotificationSubscriptionManager().AddNotificationSubscription("session-" + i, "subscription-" + i));
             Assert.Equal(8, manager.GetNotificationSubscriptionListFromFile().Count);
+            // and the subscriptions stored stay readable while others are written
+            Parallel.For(0, 200, i =>
+            {
+                if (i % 2 == 0)
+                    new NotificationSubscriptionManager().AddNotificationSubscription("session-more-" + i, "subscription-more");
+                else
+                    Assert.True(new NotificationSubscriptionManager().GetNotificationSubscriptionListFromFile().ContainsKey("session-0"));
+            });
             manager.DeleteAllSubscription();
         }
     }

@@ -41,9 +41,9 @@ namespace BisClientProxyWcfServer.PushNotification
         {
             Dictionary<string, string> notificationSubscriptionList = new Dictionary<string, string>();
 
-            if (File.Exists(filePath))
+            lock (fileHandlingLock) 
             {
-                lock (fileHandlingLock) 
+                if (File.Exists(filePath))
                 {
                     using (FileStream fsSource = File.OpenRead(filePath))
                     {
@@ -65,13 +65,13 @@ namespace BisClientProxyWcfServer.PushNotification
         /// <param name="NotificationSubscriptionList"></param>
         private void UpdateNotificationSubscriptionToFile(Dictionary<string,string> NotificationSubscriptionList) 
         {
-            if (File.Exists(filePath))
-            {
-                // delete the old file contailing old subscriptions 
-                File.Delete(filePath);
-            }
             lock (fileHandlingLock) 
             {
+                if (File.Exists(filePath))
+                {
+                    // delete the old file contailing old subscriptions 
+                    File.Delete(filePath);
+                }
                 // save the new subscription list to the subcription file 
                 using (FileStream fsSource = File.OpenWrite(filePath))
                 {
@@ -136,10 +136,13 @@ namespace BisClientProxyWcfServer.PushNotification
         /// </summary>
         public void DeleteAllSubscription() 
         {
-            if (File.Exists(filePath))
+            lock (fileHandlingLock)
             {
-                // delete the old file contailing old subscriptions 
-                File.Delete(filePath);
+                if (File.Exists(filePath))
+                {
+                    // delete the old file contailing old subscriptions 
+                    File.Delete(filePath);
+                }
             }
         }
 
@@ -150,9 +153,12 @@ namespace BisClientProxyWcfServer.PushNotification
         public bool IsSubscriptionExists()
         {
             bool isResult = false;
-            if (File.Exists(filePath))
+            lock (fileHandlingLock)
             {
-                isResult= GetNotificationSubscriptionListFromFile().Count > 0;
+                if (File.Exists(filePath))
+                {
+                    isResult= GetNotificationSubscriptionListFromFile().Count > 0;
+                }
             }
             return isResult ;
         }

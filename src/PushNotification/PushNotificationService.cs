@@ -45,7 +45,7 @@ namespace BisClientProxyWcfServer.PushNotification
                     if (notification != null) 
                     {
                          
-                        HttpClient pushNotificationHttpClient = PushNotificationService.GetHttpClient(token);
+                        using HttpClient pushNotificationHttpClient = PushNotificationService.GetHttpClient(token);
                         // use json to animously tranfer data as its integarted within http protocol
                         dynamic jsonParam = new JObject();
                         jsonParam.SubscriptionData = notification.GetSubscription();
@@ -58,7 +58,7 @@ namespace BisClientProxyWcfServer.PushNotification
                         WcfTracer.Instance.Trace("SC Connecting to PushNotificationService endpoint - " + endpoint);
                         WcfTracer.Instance.Trace(string.Format("SC Connecting to PushNotificationService jsonParam - {0}", jsonParam.MessagepayLoad.ToString()));
 
-                        HttpResponseMessage response = await pushNotificationHttpClient.PostAsync(endpoint, httpContent);
+                        using HttpResponseMessage response = await pushNotificationHttpClient.PostAsync(endpoint, httpContent);
                         WcfTracer.Instance.Trace(String.Format("SC SendNotification notificationType: {0} response statuscode {1}, IsSuccess: {2}, endpoint: {3} ", notificationType, response.StatusCode, response.IsSuccessStatusCode, endpoint));
                         if (!response.IsSuccessStatusCode)
                         {

@@ -51,7 +51,7 @@ namespace BisClientProxyWcfServer.PushNotification
                 await SetVapidDetails();
             }
 
-            return GetVapidKeyFromJson(_vapidDetails);
+            return string.IsNullOrEmpty(_vapidDetails) ? null : GetVapidKeyFromJson(_vapidDetails);
         }
 
         private string GetVapidKeyFromJson(string json)
@@ -78,9 +78,9 @@ namespace BisClientProxyWcfServer.PushNotification
         {
             string vapidDetailsToReturn = null;
 
-            if (File.Exists(filePath))
+            lock (fileHandlingLock)
             {
-                lock (fileHandlingLock)
+                if (File.Exists(filePath))
                 {
                     using (FileStream reader = File.OpenRead(filePath))
                     {
@@ -99,14 +99,14 @@ namespace BisClientProxyWcfServer.PushNotification
 
         private void WriteVapidToFile(string vapidDetailsToFile)
         {
-            // Delete existing file
-            if (File.Exists(filePath))
-            {
-                File.Delete(filePath);
-            }
-
             lock (fileHandlingLock)
             {
+                // Delete existing file
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
+
                 // Save new details into file
                 using (FileStream reader = File.OpenWrite(filePath))
                 {
@@ -132,11 +132,11 @@ namespace BisClientProxyWcfServer.PushNotification
                 WcfTracer.Instance.Trace("SC Connecting to PushNotificationService service - {0} for vapid details", vapidUrl);
                 if (token != null && token != string.Empty)
                 {
-                    HttpClient httpClient = new HttpClient();
+                    using HttpClient httpClient = new HttpClient();
                     httpClient.Timeout = new TimeSpan(0, 0, connectionTimeout);
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(NotificationDeclares.NOTIF_BEARER_HDR, token);
-                    var request = new HttpRequestMessage(HttpMethod.Get, vapidUrl);
-                    var response = await httpClient.SendAsync(request);
+                    using var request = new HttpRequestMessage(HttpMethod.Get, vapidUrl);
+                    using var response = await httpClient.SendAsync(request);
                     if (response.IsSuccessStatusCode)
                     {
                         WcfTracer.Instance.Trace("SC Get VAPID details from PushNotificationService is succeeded, status code: {0}", response.StatusCode.ToString());
